@@ -556,11 +556,11 @@ namespace IxtaVik
             {
                 // In localizing mode, approval is cleared on every English entry and on any
                 // translation whose text equals the English text, so those entries return to
-                // review. The check is inequality: a translation that differs from English keeps
+                // review. The check is equality: a translation that differs from English keeps
                 // its approval.
                 this._dictionary.Values.Where(item => item.verified != null && item.verified.Value).ToList().ForEach(item =>
                 {
-                    if (id == _englishID || EngLocLanguage._dictionary[item.stringID].text != item.text)
+                    if (id == _englishID || EngLocLanguage._dictionary[item.stringID].text == item.text)
                     {
                         item.verified = null;
                     }
@@ -825,6 +825,12 @@ namespace IxtaVik
 
         private static bool SaveFile(LocLanguage locLanguage, string path, bool full = false)
         {
+            // The source-tree path is set only under the debugger. Without one there is no such
+            // copy to write.
+            if (path == null)
+            {
+                return false;
+            }
             try
             {
                 // The previous file is kept as .bak before writing, so a failed write leaves the
@@ -920,12 +926,15 @@ namespace IxtaVik
                                     {
                                         Task.Delay(100);
                                         mutexId = TzUtils.SetMutexLock(_mutexID);
-                                        if (ll.Load())
+                                        // Each queued path is reloaded into its own language, not
+                                        // into the one whose event started this task.
+                                        LocLanguage queued = Languages.Where(l => l._filePath == str).FirstOrDefault();
+                                        if (queued != null && queued.Load())
                                         {
                                             // The UI is refreshed only once, after the queue is
                                             // empty, and only if the language on display actually
                                             // changed.
-                                            if (ll.id == TzLocalization.CurrentLanguage?.languageID)
+                                            if (queued.id == TzLocalization.CurrentLanguage?.languageID)
                                             {
                                                 changed = true;
                                             }
