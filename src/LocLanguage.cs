@@ -222,6 +222,9 @@ namespace IxtaVik
                 if (_allowLocalization)
                 {
                     _allowLoadLocalization = true;
+                    // A later Localize call replaces the watcher, so the old one must stop raising
+                    // events.
+                    _watcher?.Dispose();
                     _watcher = new FileSystemWatcher();
                     _watcher.Path = TzTypesSettings.CommonLocalizationPath;
                     _watcher.Filter = "*.json";
@@ -390,6 +393,7 @@ namespace IxtaVik
                 string tmp = TzTypesSettings.GetTempFileName(false);
                 File.Copy(jsonPath, tmp);
                 string content = File.ReadAllText(tmp, Encoding.UTF8);
+                TzUtils.DeleteFile(tmp, false);
                 // If the JSON is not a language object, result stays null and any failure is
                 // logged. In localizing mode the error is rethrown.
                 result = new ObbenixObjectSerializer().Deserialize(content, typeof(LocLanguage)) as LocLanguage;
@@ -924,7 +928,7 @@ namespace IxtaVik
                                     Guid mutexId = Guid.Empty;
                                     try
                                     {
-                                        Task.Delay(100);
+                                        Task.Delay(100).Wait();
                                         mutexId = TzUtils.SetMutexLock(_mutexID);
                                         // Each queued path is reloaded into its own language, not
                                         // into the one whose event started this task.
