@@ -923,13 +923,16 @@ namespace IxtaVik
                             string str;
                             if (queue.TryDequeue(out str))
                             {
-                                lock (_syncRoot)
+                                Guid mutexId = Guid.Empty;
+                                try
                                 {
-                                    Guid mutexId = Guid.Empty;
-                                    try
+                                    Thread.Sleep(100);
+                                    // The mutex is taken before _syncRoot, in the same order as
+                                    // the save, so that neither holds one while it waits for the
+                                    // other.
+                                    mutexId = TzUtils.SetMutexLock(_mutexID);
+                                    lock (_syncRoot)
                                     {
-                                        Task.Delay(100).Wait();
-                                        mutexId = TzUtils.SetMutexLock(_mutexID);
                                         // Each queued path is reloaded into its own language, not
                                         // into the one whose event started this task.
                                         LocLanguage queued = Languages.Where(l => l._filePath == str).FirstOrDefault();
@@ -944,12 +947,12 @@ namespace IxtaVik
                                             }
                                         }
                                     }
-                                    finally
+                                }
+                                finally
+                                {
+                                    if (mutexId != Guid.Empty)
                                     {
-                                        if (mutexId != Guid.Empty)
-                                        {
-                                            TzUtils.ReleaseMutexLock(mutexId);
-                                        }
+                                        TzUtils.ReleaseMutexLock(mutexId);
                                     }
                                 }
                             }

@@ -32,6 +32,9 @@ namespace IxtaVik.Tests
             TzTypesSettings.LocalizationPath = _install;
             TzTypesSettings.CommonLocalizationPath = _shared;
             TzTypesSettings.ProductLanguageFID = 2;
+            // A host has pool threads to spare, so the background save and reload run when their
+            // delays end, not one after the other on a small machine's few threads.
+            ThreadPool.SetMinThreads(8, 8);
         }
 
         private static string Language(int id, string version, params string[] strings)
@@ -130,18 +133,22 @@ namespace IxtaVik.Tests
             Assert.Equal("Enregistrer le fichier", save.tooltip);
             Assert.Equal("Cancel", english.Localize("Cancel").tooltip);
 
+            // Another instance edits the shared copy just before strings are added here, so the
+            // reload of its edit and the save of the new strings run at the same time.
+            Write(_shared, "fr.json", Language(2, _version, "{ 'id': 'Save', 'text': 'Sauvegarder', 'verified': true }").Replace("'revision': 3", "'revision': 5"));
+            Thread.Sleep(50);
+
             // A hidden alias asked for becomes a visible string in every language, without '&'.
             Assert.Equal("Imprimer", french.Localize("&Print").text);
             Assert.Equal("Print", english.GetStrings().Single(s => s.id.ToString() == "&Print").text);
 
-            // Another instance edits the shared copy just before an unknown ID is registered.
-            Write(_shared, "fr.json", Language(2, _version, "{ 'id': 'Save', 'text': 'Sauvegarder', 'verified': true }").Replace("'revision': 3", "'revision': 5"));
             LocalizationString unknown = french.Localize("New.Id", "New text");
             Assert.Equal("New text", unknown.text);
             Assert.Equal("New text", english["New.Id"].text);
             Assert.Equal("New text", french["New.Id"].text);
 
-            Assert.True(WaitFor(() => Stored(_shared, "fr.json", "New.Id") != null && Stored(_shared, "en.json", "New.Id") != null));
+            // The save lands after its one-second delay, not after the mutex wait times out.
+            Assert.True(WaitFor(() => Stored(_shared, "fr.json", "New.Id") != null && Stored(_shared, "en.json", "New.Id") != null, 3));
             Assert.Equal("Sauvegarder", Stored(_shared, "fr.json", "Save").text);
             Assert.Equal("Imprimer", Stored(_shared, "fr.json", "&Print").text);
             Assert.Equal(6, LocLanguage.GetFromJson(Path.Combine(_shared, "fr.json")).revision);
