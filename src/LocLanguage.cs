@@ -841,9 +841,9 @@ namespace IxtaVik
                 // last good copy beside it.
                 if (File.Exists(path))
                 {
-                    string destionationBak = path + ".bak";
-                    TzUtils.DeleteFile(destionationBak);
-                    File.Move(path, destionationBak);
+                    string destinationBak = path + ".bak";
+                    TzUtils.DeleteFile(destinationBak);
+                    File.Move(path, destinationBak);
                     TzUtils.DeleteFile(path);
                 }
                 else
