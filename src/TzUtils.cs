@@ -9,8 +9,8 @@ namespace IxtaVik
 {
     public static class TzUtils
     {
-        // Bounded, because a save takes the mutex before _syncRoot while a reload takes them the
-        // other way round; an endless wait there could deadlock.
+        // Bounded, so that an instance that hangs while it holds the mutex does not stall the
+        // others for good.
         private const int _mutexTimeout = 3000;
 
         private static readonly ConcurrentDictionary<Guid, Mutex> _mutexes = new ConcurrentDictionary<Guid, Mutex>();
